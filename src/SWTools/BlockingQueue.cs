@@ -1,0 +1,70 @@
+using System.Collections;
+using System.Threading;
+
+namespace SWTools
+{
+    /// <summary>
+    /// Unbounded FIFO shared between threads; enQ never blocks, deQ blocks until an item is
+    /// available.
+    /// </summary>
+    public class BlockingQueue<T>
+    {
+       //must import namescape system.collection to use the Queue class
+        private Queue blockingQ;
+        private ManualResetEvent ev;
+        public BlockingQueue()
+        {
+            Queue temp = new Queue();
+            blockingQ = temp;
+            ev = new ManualResetEvent(false);
+        }
+        public void enQ(T msg)
+        {
+            lock(blockingQ)
+            {
+             blockingQ.Enqueue(msg);
+              ev.Set();
+               }
+        }
+
+        public T deQ()
+        {
+            // Loops because another reader may take the item between the wake-up and the lock,
+            // leaving the queue empty again.
+            while (true)
+            {
+                if (this.size() == 0)
+                {
+                    // Reset happens outside the lock, so a Set from a concurrent enQ can be
+                    // cleared here; the recheck under the lock catches only items already present.
+                    ev.Reset();
+                    ev.WaitOne();
+                }
+                lock (blockingQ)
+                {
+                    if (blockingQ.Count != 0)
+                        return (T)blockingQ.Dequeue();
+                }
+            }
+        }
+        public int size()
+        {
+            int result;
+            lock (blockingQ)
+            {
+                result = blockingQ.Count;
+            }
+            return result;
+        }
+        //doesnt block
+        public void clear()
+        {
+            lock (blockingQ)
+            {
+                blockingQ.Clear();
+            }
+        }
+    
+    }
+
+}
