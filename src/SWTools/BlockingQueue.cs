@@ -33,18 +33,14 @@ namespace SWTools
             // leaving the queue empty again.
             while (true)
             {
-                if (this.size() == 0)
-                {
-                    // Reset happens outside the lock, so a Set from a concurrent enQ can be
-                    // cleared here; the recheck under the lock catches only items already present.
-                    ev.Reset();
-                    ev.WaitOne();
-                }
                 lock (blockingQ)
                 {
                     if (blockingQ.Count != 0)
                         return (T)blockingQ.Dequeue();
+                    // Cleared only under the lock while empty, so a Set from enQ can't be lost.
+                    ev.Reset();
                 }
+                ev.WaitOne();
             }
         }
         public int size()
