@@ -13,11 +13,18 @@ namespace Mediator.Tests
     {
         private const string C1Reply = "Executive received message:\n    target: Executive, source: ConcreteColleague1, content: ConcreteColleague1 replying";
         private readonly TextWriter original = Console.Out;
-        private readonly StringWriter output = new StringWriter();
+        private readonly Capture output = new Capture();
         private readonly ConcreteMediator m = new ConcreteMediator("ConcreteMediator");
         private readonly Executive exec;
         private readonly ConcreteColleague1 c1;
         private readonly ConcreteColleague2 c2;
+
+        // Colleague threads write while a test reads, so both take the same lock.
+        private class Capture : StringWriter
+        {
+            public override void Write(string value) { lock (this) base.Write(value); }
+            public override string ToString() { lock (this) return base.ToString(); }
+        }
 
         public MediatorTests()
         {
