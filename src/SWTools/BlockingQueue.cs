@@ -14,8 +14,7 @@ namespace SWTools
         private ManualResetEvent ev;
         public BlockingQueue()
         {
-            Queue temp = new Queue();
-            blockingQ = temp;
+            blockingQ = new Queue();
             ev = new ManualResetEvent(false);
         }
         public void enQ(T msg)
