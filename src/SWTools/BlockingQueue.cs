@@ -44,12 +44,10 @@ namespace SWTools
         }
         public int size()
         {
-            int result;
             lock (blockingQ)
             {
-                result = blockingQ.Count;
+                return blockingQ.Count;
             }
-            return result;
         }
         //doesnt block
         public void clear()
